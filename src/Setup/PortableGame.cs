@@ -72,7 +72,7 @@ sealed class PortableGame {
                     // packages. Files shorter than 4 bytes are skipped.
                     using (var s = File.OpenRead(f)) { var m = new byte[4]; if (s.Read(m,0,4)!=4) continue; string magic = Encoding.ASCII.GetString(m); if (magic!="LIVE" && magic!="PIRS" && magic!="CON ") continue; }
                     ValidatePackage(f); found.Add(f);
-                } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                } catch (IOException) { } catch (InvalidDataException) { } catch (UnauthorizedAccessException) { }
             }
             if (!nested || item.Item2 >= 4) continue;
             foreach (string d in Directory.EnumerateDirectories(item.Item1)) {
