@@ -9,6 +9,6 @@ namespace Outrun.Tests {
         protected string Write(string relative, byte[] data) {
             string path = Path.Combine(Dir, relative); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllBytes(path, data); return path;
         }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
+        public virtual void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
     }
 }

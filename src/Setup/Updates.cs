@@ -365,7 +365,7 @@ namespace Outrun.Setup {
                 // The +1 skips the separator. This assumes the release path is passed without a
                 // trailing backslash.
                 string rel = full.Substring(release.Length + 1);
-                string[] parts = rel.Split('\\');
+                string[] parts = rel.Replace('/', '\\').Split('\\');
                 // A single part means a file in the package root.
                 bool isProgram = parts.Length == 1 || Is(parts[0], "licenses") || (Is(parts[0], "resources") && !IsProtected(rel));
                 // Update leftovers do not travel, whatever folder they sit in.
