@@ -24,6 +24,13 @@ namespace Outrun.Tests {
         }
 
         [Fact]
+        public void TablesKeptTwiceAreReadFromTheActiveCopy() {
+            string path = Write("package", StfsBuilder.Sample().Build("LIVE", true));
+            using (var package = new StfsPackage(path, false)) package.Extract(Path.Combine(Dir, "out"), (p, t) => { }, CancellationToken.None);
+            Assert.Equal(StfsBuilder.Bytes(9000, 2), File.ReadAllBytes(Path.Combine(Dir, "out", "media", "track.bin")));
+        }
+
+        [Fact]
         public void ExtractHonoursTheToken() {
             string path = Write("package", StfsBuilder.Sample().Build());
             using (var package = new StfsPackage(path, false))

@@ -67,12 +67,18 @@ namespace Outrun.Setup {
             return first + (b << 12);
         }
 
-        // A table's address, with its second copy taken when the level above marks it active.
+        // A hash table's address. With two copies of each table (shift 1) the second is taken when
+        // the level above marks it active: bit 1 of block separation for the top table, else bit
+        // 0x40 of the status byte of its entry in the table one level up.
         long Table(long block, int level, int n) {
             long at = first + (block << 12);
             if (shift == 0) return at;
-            bool second = level == top ? (separation & 2) != 0
-                : (Read(Table(level == 0 ? Level1(n) : (shift == 0 ? 0x718F : 0x723A), level + 1, n) + (level == 0 ? (n / 0xAA) % 0xAA : n / 0x70E4) * 0x18 + 20, 1)[0] & 0x40) != 0;
+            bool second;
+            if (level == top) second = (separation & 2) != 0;
+            else {
+                long parent = level == 0 ? Table(Level1(n), 1, n) + (n / 0xAA) % 0xAA * 0x18 : Table(0x723A, 2, n) + n / 0x70E4 * 0x18;
+                second = (Read(parent + 20, 1)[0] & 0x40) != 0;
+            }
             return second ? at + 0x1000 : at;
         }
 
