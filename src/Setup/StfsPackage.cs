@@ -13,7 +13,7 @@ namespace Outrun.Setup {
 
         readonly FileStream stream;
         readonly long first;
-        readonly int shift, top, separation;
+        readonly int shift, top, separation, step0, step1;
         readonly List<Entry> entries = new List<Entry>();
 
         internal StfsPackage(string path, bool writable) {
@@ -25,6 +25,7 @@ namespace Outrun.Setup {
                 first = (BigEndian(header, 0x340, 4) + 0xFFF) & ~0xFFFL;
                 separation = header[0x37B];
                 shift = (separation & 1) == 0 ? 1 : 0;
+                step0 = shift == 0 ? 0xAB : 0xAC; step1 = shift == 0 ? 0x718F : 0x723A;
                 long allocated = BigEndian(header, 0x395, 4);
                 top = allocated <= 0xAA ? 0 : allocated <= 0x70E4 ? 1 : 2;
                 int tableBlocks = header[0x37C] | header[0x37D] << 8;
@@ -76,16 +77,15 @@ namespace Outrun.Setup {
             bool second;
             if (level == top) second = (separation & 2) != 0;
             else {
-                long parent = level == 0 ? Table(Level1(n), 1, n) + (n / 0xAA) % 0xAA * 0x18 : Table(0x723A, 2, n) + n / 0x70E4 * 0x18;
+                long parent = level == 0 ? Table(Level1(n), 1, n) + (n / 0xAA) % 0xAA * 0x18 : Table(step1, 2, n) + n / 0x70E4 * 0x18;
                 second = (Read(parent + 20, 1)[0] & 0x40) != 0;
             }
             return second ? at + 0x1000 : at;
         }
 
-        long Level1(int n) { int step0 = shift == 0 ? 0xAB : 0xAC, step1 = shift == 0 ? 0x718F : 0x723A; return n < 0x70E4 ? step0 : (1 << shift) + (long)(n / 0x70E4) * step1; }
+        long Level1(int n) { return n < 0x70E4 ? step0 : (1 << shift) + (long)(n / 0x70E4) * step1; }
 
         int NextBlock(int n) {
-            int step0 = shift == 0 ? 0xAB : 0xAC;
             long h0 = n < 0xAA ? 0 : (long)(n / 0xAA) * step0 + (((n / 0x70E4) + 1) << shift) + (n >= 0x70E4 ? 1 << shift : 0);
             return (int)BigEndian(Read(Table(h0, 0, n) + (n % 0xAA) * 0x18 + 21, 3), 0, 3);
         }
