@@ -31,10 +31,10 @@ static class Program {
         string digest;
         using (var sha = SHA256.Create()) digest = BitConverter.ToString(sha.ComputeHash(zip)).Replace("-", "").ToLowerInvariant();
         string prefix = "http://127.0.0.1:" + port + "/";
-        string latest = new JavaScriptSerializer().Serialize(new Dictionary<string, object> {
+        byte[] latest = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> {
             { "tag_name", "v" + version },
             { "assets", new[] { new Dictionary<string, object> { { "name", name }, { "browser_download_url", prefix + "download/" + name }, { "size", zip.Length }, { "digest", "sha256:" + digest } } } }
-        });
+        }));
         var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
         listener.Start();
@@ -43,7 +43,7 @@ static class Program {
         while (true) {
             HttpListenerContext context = listener.GetContext();
             string path = context.Request.Url.AbsolutePath;
-            byte[] body = path == "/releases/latest" ? System.Text.Encoding.UTF8.GetBytes(latest) : path == "/download/" + name ? zip : null;
+            byte[] body = path == "/releases/latest" ? latest : path == "/download/" + name ? zip : null;
             Console.WriteLine(context.Request.HttpMethod + " " + path + (body == null ? " 404" : " 200"));
             context.Response.StatusCode = body == null ? 404 : 200;
             context.Response.ContentType = path.EndsWith(".zip") ? "application/zip" : "application/json";
