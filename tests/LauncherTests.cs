@@ -62,6 +62,9 @@ namespace Outrun.Tests {
             Assert.Contains("copied", game.SetUserData(custom));
             Assert.Equal(custom, game.UserData);
             Assert.True(File.Exists(Path.Combine(custom, "save.dat")) && File.Exists(Path.Combine(game.Resources, "userdata", "save.dat")));
+            // An empty folder inside the current one would be copied into itself.
+            Assert.Throws<IOException>(() => game.SetUserData(Path.Combine(custom, "new")));
+            Assert.False(Directory.Exists(Path.Combine(custom, "new", "new")));
             game.SetUserData(game.DefaultUserData);
             Assert.False(File.Exists(Path.Combine(game.Resources, "userdata-location.txt")));
             Assert.Equal(game.DefaultUserData, game.UserData);

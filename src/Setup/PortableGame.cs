@@ -270,7 +270,7 @@ sealed class PortableGame {
             string message;
             // Saves already in the target win. The old folder is copied, never moved or deleted.
             if (HasFiles(target)) message = "Using the saves already in " + target + ".";
-            else if (HasFiles(old)) { CopyTree(old, target, CancellationToken.None); message = "Saves copied to " + target + ". The old folder was kept."; }
+            else if (HasFiles(old)) { if (Inside(target, old)) throw new IOException("Choose a folder outside the current save folder, or one that already holds saves."); CopyTree(old, target, CancellationToken.None); message = "Saves copied to " + target + ". The old folder was kept."; }
             else message = "Saves will be stored in " + target + ".";
             // The default location is recorded by having no location file.
             if (IsDefaultUserData(target)) { if (File.Exists(UserDataLocationPath)) File.Delete(UserDataLocationPath); }
