@@ -102,12 +102,21 @@ namespace Outrun.Tests {
         public void AFailedInstallPutsEveryFileBack() {
             Write("new/" + Updates.LauncherName, Encoding.ASCII.GetBytes("new exe"));
             Write("new/resources/outrun.exe", Encoding.ASCII.GetBytes("new runtime"));
-            Environment.SetEnvironmentVariable("OUTRUN_UPDATE_TEST_FAIL_AFTER", "1");
-            try { Assert.Throws<UpdateException>(() => Updates.Install(root, Path.Combine(Dir, "new"), new List<string> { Updates.LauncherName, "resources/outrun.exe" }, text => { })); }
-            finally { Environment.SetEnvironmentVariable("OUTRUN_UPDATE_TEST_FAIL_AFTER", null); }
-            Assert.Equal("old exe", File.ReadAllText(Path.Combine(root, Updates.LauncherName)));
+            string exe = Path.Combine(root, Updates.LauncherName);
+            Action<Action<string>> install = log => {
+                Environment.SetEnvironmentVariable("OUTRUN_UPDATE_TEST_FAIL_AFTER", "1");
+                try { Assert.Throws<UpdateException>(() => Updates.Install(root, Path.Combine(Dir, "new"), new List<string> { Updates.LauncherName, "resources/outrun.exe" }, log)); }
+                finally { Environment.SetEnvironmentVariable("OUTRUN_UPDATE_TEST_FAIL_AFTER", null); }
+            };
+            install(text => { });
+            Assert.Equal("old exe", File.ReadAllText(exe));
             Assert.False(File.Exists(Path.Combine(root, "resources", "outrun.exe")));
             Assert.Empty(Directory.GetFiles(root, "*.update-*", SearchOption.AllDirectories));
+            // The new launcher is in use while the old one is put back: the next start-up puts it back.
+            install(text => { File.Delete(exe); Directory.CreateDirectory(exe); });
+            Directory.Delete(exe); File.WriteAllText(exe, "new exe");
+            Updates.RecoverInterrupted(root);
+            Assert.Equal("old exe", File.ReadAllText(exe));
         }
 
         [Fact]

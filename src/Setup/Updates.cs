@@ -386,7 +386,7 @@ namespace Outrun.Setup {
         {
             // The last Win32 error is kept as the HRESULT of the IOException, which the callers
             // catch.
-            if (!MoveFileEx(from, to, MoveFileReplaceExisting)) throw new IOException("move failed", Marshal.GetHRForLastWin32Error());
+            if (!MoveFileEx(from, to, MoveFileReplaceExisting)) throw new IOException("move failed", unchecked((int)0x80070000 | Marshal.GetLastWin32Error()));
         }
 
         // Each file is written whole under a new name first; only then are they swapped in. The
@@ -455,12 +455,13 @@ namespace Outrun.Setup {
                 {
                     if (!(e is IOException || e is UnauthorizedAccessException)) throw;
                     log("Update: could not replace " + rel + " (" + e.Message + "); putting back the " + swapped.Count + " files already replaced");
-                    Rollback(root, swapped, had);
+                    bool restored = Rollback(root, swapped, had);
                     // Staged files are removed after the rollback. Files already swapped in no
                     // longer carry the suffix, so this only clears the drafts left behind.
                     cleanupStaged();
-                    try { File.Delete(JournalPath(root)); } catch (IOException) { }
-                    throw new UpdateException("could not replace " + rel + " (is a file in use?). Every file was put back; nothing was changed");
+                    // A journal whose rollback could not finish stays for the next start-up.
+                    if (restored) try { File.Delete(JournalPath(root)); } catch (IOException) { }
+                    throw new UpdateException("could not replace " + rel + " (is a file in use?). " + (restored ? "Every file was put back; nothing was changed" : "The rest is put back at the next start"));
                 }
             }
             // Everything is in place, so the run is sealed, and only then are the sidelined
@@ -476,8 +477,9 @@ namespace Outrun.Setup {
 
         // In the reverse order of the swap; a failure within is left for the next start-up, which
         // can see the journal and the sidelined files again.
-        static void Rollback(string root, IEnumerable<string> swapped, Dictionary<string, bool> had)
+        static bool Rollback(string root, IEnumerable<string> swapped, Dictionary<string, bool> had)
         {
+            bool restored = true;
             // Reverse order undoes the most recent swap first.
             foreach (string rel in swapped.Reverse())
             {
@@ -488,8 +490,9 @@ namespace Outrun.Setup {
                     if (File.Exists(oldFile)) Swap(oldFile, target);
                     else if (!had[rel] && File.Exists(target)) File.Delete(target);
                 }
-                catch (IOException) { } catch (UnauthorizedAccessException) { }
+                catch (IOException) { restored = false; } catch (UnauthorizedAccessException) { restored = false; }
             }
+            return restored;
         }
 
         // The start-up half: an update that left a journal or leftovers behind is finished back
