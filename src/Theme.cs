@@ -1,6 +1,6 @@
 using System; using System.Drawing; using System.Drawing.Drawing2D; using System.Windows.Forms; namespace Outrun.Setup {
 internal static class CoastPalette { internal static readonly Color Ink=Color.FromArgb(12,48,63),Muted=Color.FromArgb(83,111,120),Paper=Color.FromArgb(246,247,237),Teal=Color.FromArgb(0,126,139),Red=Color.FromArgb(220,61,43),Gold=Color.FromArgb(255,190,51); }
-internal sealed class CoastScene:Control{internal CoastScene(){DoubleBuffered=true;AccessibleRole=AccessibleRole.Graphic;AccessibleName="OutRun Online Arcade coastal highway illustration";}
+internal sealed class CoastScene:Control{internal CoastScene(){DoubleBuffered=true;ResizeRedraw=true;AccessibleRole=AccessibleRole.Graphic;AccessibleName="OutRun Online Arcade coastal highway illustration";}
 static void Poly(Graphics g,Color c,params PointF[] points){using(SolidBrush b=new SolidBrush(c))g.FillPolygon(b,points);} static void Rect(Graphics g,Color c,float x,float y,float w,float h){using(SolidBrush b=new SolidBrush(c))g.FillRectangle(b,x,y,w,h);}
 /// <summary>
 /// Save and Restore keep this translate and scale from leaking into later shapes. The trunk base

@@ -61,7 +61,7 @@ sealed class SetupForm:Form{
  /// This sets only what each screen shows. The complete flag stays false, so pressing Install still
  /// validates and runs a real install.
  /// </summary>
- internal void Preview(string state){package.Text=@"D:\Xbox 360\OutRun Online Arcade\58410968";destination.Text=@"D:\Games\OutRun Online Arcade PC";if(state=="progress"){SetBusy(true);progress.Value=67;percent.Text="67%";status.Text="Importing game files";}if(state=="complete"){progress.Value=100;percent.Text="COMPLETE";status.Text="Installation complete.";install.Text="Open game folder";}if(state=="error"){progress.Value=95;percent.Text="NOT INSTALLED";status.ForeColor=Red;status.Text="Installation failed. Your files are safe.";}}
+ internal void Preview(string state){package.Text=@"D:\Xbox 360\OutRun Online Arcade\58410968";destination.Text=@"D:\Games\OutRun Online Arcade PC";if(state=="progress"){SetBusy(true);busy=false;progress.Value=67;percent.Text="67%";status.Text="Importing game files";}if(state=="complete"){progress.Value=100;percent.Text="COMPLETE";status.Text="Installation complete.";install.Text="Open game folder";}if(state=="error"){progress.Value=95;percent.Text="NOT INSTALLED";status.ForeColor=Red;status.Text="Installation failed. Your files are safe.";}}
 }
 sealed class RouteProgress:Control{
  /// <summary>
@@ -77,7 +77,7 @@ sealed class RouteProgress:Control{
  protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Color.FromArgb(219,227,217));using(SolidBrush route=new SolidBrush(Color.FromArgb(0,133,146)))e.Graphics.FillRectangle(route,0,0,Width*value/100,Height);}
 }
 sealed class CoastalArt:Control{
- internal CoastalArt(){DoubleBuffered=true;}
+ internal CoastalArt(){DoubleBuffered=true;ResizeRedraw=true;}
  static Color C(int r,int g,int b){return Color.FromArgb(r,g,b);}
  static void Polygon(Graphics g,Color c,params PointF[]p){using(SolidBrush b=new SolidBrush(c))g.FillPolygon(b,p);}
  /// <summary>

@@ -275,7 +275,7 @@ namespace Outrun.Setup {
                     Updates.Download(rel.ZipUrl, ua, zip, delegate (long d, long t) {
                         // A reported length of zero or less keeps the preset size.
                         done = d; if (t > 0) total = t;
-                        long now = Environment.TickCount;
+                        long now = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
                         // UI updates are limited to about one every 100 ms so the message queue is
                         // not flooded.
                         if (now - last > 100) { last = now; Set(Stage.Downloading); }
