@@ -29,9 +29,9 @@ Palm(g,902,214,1.42f);Palm(g,828,160,.55f);Palm(g,706,161,.36f);
 GraphicsState car=g.Save();g.TranslateTransform(756,204);g.RotateTransform(-6);Rect(g,Color.FromArgb(21,42,48),-26,-1,9,18);Rect(g,Color.FromArgb(21,42,48),19,-1,9,18);
 Poly(g,CoastPalette.Red,new PointF(-27,13),new PointF(-24,-9),new PointF(-15,-20),new PointF(16,-20),new PointF(26,-8),new PointF(28,13));
 Poly(g,Color.FromArgb(158,219,219),new PointF(-16,-8),new PointF(-10,-16),new PointF(11,-16),new PointF(18,-8));Rect(g,Color.FromArgb(13,48,58),-22,0,45,4);Rect(g,Color.FromArgb(255,222,132),-22,7,10,3);Rect(g,Color.FromArgb(255,222,132),14,7,10,3);g.Restore(car);
-// Style 3 is Bold|Italic. The outline is stroked before the fill, so only the outer half of the
+// The outline is stroked before the fill, so only the outer half of the
 // 5-unit pen stays visible.
-using(GraphicsPath outrun=new GraphicsPath())using(FontFamily family=new FontFamily("Arial")){outrun.AddString("OutRun",family,3,82,new PointF(30,23),StringFormat.GenericDefault);using(Pen stroke=new Pen(Color.FromArgb(242,255,247),5){LineJoin=LineJoin.Round})g.DrawPath(stroke,outrun);using(SolidBrush b=new SolidBrush(CoastPalette.Ink))g.FillPath(b,outrun);}
+using(GraphicsPath outrun=new GraphicsPath())using(FontFamily family=new FontFamily("Arial")){outrun.AddString("OutRun",family,(int)(FontStyle.Bold|FontStyle.Italic),82,new PointF(30,23),StringFormat.GenericDefault);using(Pen stroke=new Pen(Color.FromArgb(242,255,247),5){LineJoin=LineJoin.Round})g.DrawPath(stroke,outrun);using(SolidBrush b=new SolidBrush(CoastPalette.Ink))g.FillPath(b,outrun);}
 using(Font f=new Font("Segoe UI",15,FontStyle.Bold,GraphicsUnit.Pixel))using(SolidBrush b=new SolidBrush(CoastPalette.Ink))g.DrawString("O N L I N E   A R C A D E",f,b,38,116);
 Rect(g,CoastPalette.Red,38,154,38,5);Rect(g,CoastPalette.Gold,76,154,38,5);Rect(g,Color.FromArgb(249,249,229),114,154,212,5);Rect(g,CoastPalette.Red,0,232,320,4);Rect(g,CoastPalette.Gold,320,232,320,4);Rect(g,CoastPalette.Paper,640,232,320,4);
 }}

@@ -93,9 +93,9 @@ sealed class CoastalArt:Control{
  protected override void OnPaint(PaintEventArgs e){Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;g.ScaleTransform(Width/360f,Height/640f);
  Color sky=C(75,203,218),wave=C(199,240,224);using(LinearGradientBrush bg=new LinearGradientBrush(new Rectangle(0,0,360,640),sky,wave,90f))g.FillRectangle(bg,0,0,360,640);
  using(SolidBrush sun=new SolidBrush(C(255,251,219)))g.FillEllipse(sun,224,197,105,105);
- // Style 3 is Bold | Italic. The outline is drawn before the fill, so the fill covers the pen's
+ // The outline is drawn before the fill, so the fill covers the pen's
  // inner half and leaves only an outer halo.
- using(GraphicsPath wordmark=new GraphicsPath()){using(FontFamily family=new FontFamily("Arial"))wordmark.AddString("OutRun",family,3,69,new PointF(15,61),StringFormat.GenericDefault);using(Pen outline=new Pen(Color.FromArgb(225,255,255,255),5)){outline.LineJoin=LineJoin.Round;g.DrawPath(outline,wordmark);}using(SolidBrush fill=new SolidBrush(C(7,65,97)))g.FillPath(fill,wordmark);}
+ using(GraphicsPath wordmark=new GraphicsPath()){using(FontFamily family=new FontFamily("Arial"))wordmark.AddString("OutRun",family,(int)(FontStyle.Bold|FontStyle.Italic),69,new PointF(15,61),StringFormat.GenericDefault);using(Pen outline=new Pen(Color.FromArgb(225,255,255,255),5)){outline.LineJoin=LineJoin.Round;g.DrawPath(outline,wordmark);}using(SolidBrush fill=new SolidBrush(C(7,65,97)))g.FillPath(fill,wordmark);}
  PaintText(g,"O N L I N E   A R C A D E",12,FontStyle.Bold,C(10,77,97),28,141);
  using(Pen rule=new Pen(C(6,128,146),2))g.DrawLine(rule,29,175,328,175);
  Polygon(g,C(64,166,175),new PointF(0,306),new PointF(57,245),new PointF(110,293),new PointF(177,266),new PointF(234,305),new PointF(360,288),new PointF(360,399),new PointF(0,399));

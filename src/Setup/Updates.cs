@@ -121,7 +121,7 @@ namespace Outrun.Setup {
             if (!Uri.TryCreate(url, UriKind.Absolute, out startUri)) throw new UpdateException("bad address");
             CheckAddress(startUri);
             // If the runtime refuses this setting, the fallback is TLS 1.2 alone.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(startUri);
