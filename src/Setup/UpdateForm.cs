@@ -306,8 +306,8 @@ namespace Outrun.Setup {
                 catch (UpdateException ex) { cleanup(); fail("The download could not be unpacked: " + ex.Message + ". Nothing was changed."); return; }
                 // A release archive must hold this top folder with the executable and a resources
                 // folder that reports a version.
-                string copyRoot = Path.Combine(fresh, "OutRun Online Arcade");
-                string found = File.Exists(Path.Combine(copyRoot, "OutRun Online Arcade.exe"))
+                string copyRoot = Path.Combine(fresh, Updates.ReleaseFolder);
+                string found = File.Exists(Path.Combine(copyRoot, Updates.LauncherName))
                     ? Updates.InstalledVersion(Path.Combine(copyRoot, "resources"))
                     : null;
                 if (found == null) { cleanup(); fail("The download is not an OutRun Online Arcade release. Nothing was changed."); return; }

@@ -247,7 +247,7 @@ namespace Outrun.Setup {
             if (release.Version.Length == 0) throw new UpdateException("the latest release has no version");
 
             // The name is built from the version, so the ZIP asset must carry the same "v" tag.
-            string wantZip = "Outrun-Online-Arcade-XBLA-PC-Recomp-v" + release.Version + ".zip";
+            string wantZip = UpdateSource.ZipPrefix + release.Version + ".zip";
             string shaUrl = null;
             object assets;
             if (info.TryGetValue("assets", out assets) && assets is System.Collections.IEnumerable)
