@@ -16,7 +16,7 @@ namespace Outrun.Portable {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 var game = new PortableGame(AppDomain.CurrentDomain.BaseDirectory);
-                // Usage: --render-preview <output> [state] [index]. Preview renders return before
+                // Usage: --render-preview <output> [state] [dpi]. Preview renders return before
                 // recovery and never touch the game folder.
                 if (args.Length >= 2 && args[0] == "--render-preview") {
                     using (var preview = new ImportForm(game, null, true)) {

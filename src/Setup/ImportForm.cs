@@ -2,15 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace Outrun.Setup
 {
@@ -237,7 +231,7 @@ namespace Outrun.Setup
                 // literal.
                 TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(start, 0, Math.Max(0, Width - start), Height), ForeColor, TextFormatFlags.NoPrefix | TextFormatFlags.PathEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
-        };
+        }
         private void EnableDrop(Control control)
         {
             control.AllowDrop = true;

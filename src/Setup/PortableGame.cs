@@ -151,7 +151,7 @@ sealed class PortableGame {
     /// </summary>
     internal void Recover() { using (Lock()) { RecoverLocked(); foreach (string dir in Directory.GetDirectories(Resources,".import-*")) { string n=Path.GetFileName(dir); Guid g; if(n.Length==40 && Guid.TryParseExact(n.Substring(8),"N",out g)) Remove(dir);} } }
     internal void CheckNotRunning() {
-        foreach (Process p in System.Diagnostics.Process.GetProcessesByName("outrun")) using (p) {
+        foreach (Process p in Process.GetProcessesByName("outrun")) using (p) {
             try { if (string.Equals(Path.GetDirectoryName(p.MainModule.FileName), Resources, StringComparison.OrdinalIgnoreCase)) throw new IOException("Close this OutRun copy before changing game files."); }
             catch (Win32Exception) { throw new IOException("Close OutRun before importing or changing settings."); }
         }

@@ -38,8 +38,6 @@ namespace Outrun.Setup {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool MoveFileEx(string a, string b, uint flags);
 
-        // --- plan ---
-
         // Notes in the install's own log, so a failure can be traced afterwards. A log that
         // cannot be written stops nothing.
         internal static void Log(string root, string text)
